@@ -1,0 +1,78 @@
+using BepInEx;
+using Il2CppInterop.Runtime;
+using ProjectM;
+using StandIn;
+using Stunlock.Core;
+using Unity.Entities;
+using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PotionDuration.Tests;
+
+/// <summary>The plugin loaded as BepInEx loads it, on a settings file of its own, with its log captured.</summary>
+public sealed class PluginRun : IDisposable
+{
+    private readonly StringWriter _log = new();
+    private readonly TextWriter _console = Console.Out;
+    private readonly string _root = Directory.CreateTempSubdirectory().FullName;
+
+    public PluginRun(string processName, string settings = "")
+    {
+        Paths.ProcessName = processName;
+        Paths.ConfigPath = _root;
+        Console.SetOut(_log);
+        Plugin = Load(settings);
+    }
+
+    public Plugin Plugin { get; }
+    public string Log => _log.ToString();
+    public string ConfigFile => Path.Combine(_root, "PotionDuration.cfg");
+
+    public Plugin Load(string settings)
+    {
+        File.WriteAllText(ConfigFile, settings);
+        Plugin plugin = new();
+        plugin.Load();
+        return plugin;
+    }
+
+    /// <summary>A client world whose game data is ready, after the frame in which the watcher handles it.</summary>
+    public static World Ready(params string[] prefabs)
+    {
+        World world = Game.CreateWorld("Client_0", prefabs);
+        world.GetExistingSystemManaged<PrefabCollectionSystem>().GameDataInitialized = true;
+        Game.RunFrame(1);
+        return world;
+    }
+
+    public static T Data<T>(World world, int guid)
+    {
+        world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabGuidToEntityMap.TryGetValue(new PrefabGUID(guid), out Entity entity);
+        return world.EntityManager.GetComponentData<T>(entity);
+    }
+
+    public static float Duration(World world, int guid) => Data<LifeTime>(world, guid).Duration;
+
+    public static string Tooltip(World world, int guid)
+    {
+        world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabGuidToEntityMap.TryGetValue(new PrefabGUID(guid), out Entity entity);
+        DynamicBuffer<LocalizedStringBuilderParameter> parameters = world.EntityManager.GetBuffer<LocalizedStringBuilderParameter>(entity);
+        return string.Join(" ", Enumerable.Range(0, parameters.Length).Select(i => parameters[i].Value.ToString()));
+    }
+
+    public static T[] Objects<T>() where T : UnityEngine.Object
+    {
+        var found = UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<T>());
+        return [.. Enumerable.Range(0, found.Length).Select(i => found[i].TryCast<T>())];
+    }
+
+    public void Dispose()
+    {
+        Plugin.Unload();
+        Console.SetOut(_console);
+        Array.ForEach(Objects<GameObject>(), UnityEngine.Object.Destroy);
+        World.s_AllWorlds.ToList().ForEach(world => world.Dispose());
+        Directory.Delete(_root, true);
+    }
+}
