@@ -175,14 +175,13 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> Components = [];
+        private bool _active = true;
 
         public GameObject(string name) : base(NewPointer())
         {
             this.name = name;
             transform = new Transform(this);
         }
-
-        private bool _active = true;
 
         public Transform transform { get; }
 
