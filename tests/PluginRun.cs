@@ -46,18 +46,19 @@ public sealed class PluginRun : IDisposable
         return world;
     }
 
-    public static T Data<T>(World world, int guid)
+    private static Entity EntityOf(World world, int guid)
     {
         world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabGuidToEntityMap.TryGetValue(new PrefabGUID(guid), out Entity entity);
-        return world.EntityManager.GetComponentData<T>(entity);
+        return entity;
     }
+
+    public static T Data<T>(World world, int guid) => world.EntityManager.GetComponentData<T>(EntityOf(world, guid));
 
     public static float Duration(World world, int guid) => Data<LifeTime>(world, guid).Duration;
 
     public static string Tooltip(World world, int guid)
     {
-        world.GetExistingSystemManaged<PrefabCollectionSystem>()._PrefabGuidToEntityMap.TryGetValue(new PrefabGUID(guid), out Entity entity);
-        DynamicBuffer<LocalizedStringBuilderParameter> parameters = world.EntityManager.GetBuffer<LocalizedStringBuilderParameter>(entity);
+        DynamicBuffer<LocalizedStringBuilderParameter> parameters = world.EntityManager.GetBuffer<LocalizedStringBuilderParameter>(EntityOf(world, guid));
         return string.Join(" ", Enumerable.Range(0, parameters.Length).Select(i => parameters[i].Value.ToString()));
     }
 
