@@ -140,9 +140,9 @@ internal static class DurationPatcher
             Plugin.Logger.LogInfo($"Changed {category} {name} ({guid.GuidHash}): {oldDuration}s -> {lifeTime.Duration}s");
         }
 
-        foreach (string include_ in include.Where(n => !foundIncludes.Contains(n)))
+        foreach (string entry in include.Where(n => !foundIncludes.Contains(n)))
         {
-            Plugin.Logger.LogWarning($"Include entry not found or excluded: {include_}");
+            Plugin.Logger.LogWarning($"Include entry not found or excluded: {entry}");
         }
 
         string summary = $"[{world.Name}] {changedCount} buff prefabs changed (potions {Plugin.PotionMinutes.Value} min, elixirs {Plugin.ElixirMinutes.Value} min), {skipped} skipped, {notConverted} not converted at start";

@@ -75,7 +75,7 @@ public class Plugin : BasePlugin
             _harmony = Harmony.CreateAndPatchAll(typeof(CoatingServerTimePatch), "PotionDuration");
         }
 
-        Log.LogInfo($"{"PotionDuration"} {"1.1.1"} loaded on {(IsServer ? "server" : "client")} " +
+        Log.LogInfo($"PotionDuration 1.1.1 loaded on {(IsServer ? "server" : "client")} " +
             $"(Enabled={Enabled.Value}, PotionMinutes={PotionMinutes.Value}, ElixirMinutes={ElixirMinutes.Value}, " +
             $"ImbuementMinutes={ImbuementMinutes.Value}, DumpBuffs={DumpBuffs.Value})");
     }
