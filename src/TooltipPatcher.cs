@@ -69,7 +69,7 @@ internal static class TooltipPatcher
             itemsScanned++;
             DynamicBuffer<LocalizedStringBuilderParameter> buffer = entityManager.GetBuffer<LocalizedStringBuilderParameter>(entity);
             string? name = null;
-            string? category = null;
+            string? matchedBuff = null;
 
             for (int p = 0; p < buffer.Length; p++)
             {
@@ -86,14 +86,13 @@ internal static class TooltipPatcher
                 {
                     name = lookup.GetName(items.Keys[i]) ?? "";
                     string normalized = Normalize(name);
-                    // This holds the first normalized buff name found inside the item name, not
-                    // the category itself. The category comes from normalizedBuffs below. When
-                    // several names match, dictionary order decides.
-                    category = normalizedBuffs.Keys.FirstOrDefault(candidate => normalized.Contains(candidate));
+                    // The first normalized buff name found inside the item name. When several
+                    // names match, dictionary order decides.
+                    matchedBuff = normalizedBuffs.Keys.FirstOrDefault(candidate => normalized.Contains(candidate));
                 }
 
                 string value = param.Value.ToString();
-                if (category is null)
+                if (matchedBuff is null)
                 {
                     if (value == VanillaMinutes)
                     {
@@ -111,7 +110,7 @@ internal static class TooltipPatcher
                     continue;
                 }
 
-                param.Value = new FixedString128Bytes(replacement[normalizedBuffs[category]]);
+                param.Value = new FixedString128Bytes(replacement[normalizedBuffs[matchedBuff]]);
                 // The buffer element is a struct copy, so the change must be written back.
                 buffer[p] = param;
                 changedValues++;
