@@ -42,8 +42,8 @@ public class JobTests
         Assert.Contains($"loaded on {(server ? "server" : "client")}", run.Log);
         Assert.Equal(server, Patched(typeof(SpawnTeamSystem_OnPersistenceLoad), "OnUpdate"));
         Assert.Equal(!server, Patched(typeof(BuffBarParentSystem), "AddWeaponCoatingExpireEntry"));
-        Assert.Equal(server ? 0 : 1, Objects<ClientWorldWatcher>().Length);
-        Assert.Equal(server ? 0 : 1, Objects<ImbuementIconFixer>().Length);
+        Assert.Equal(server ? 0 : 1, Game.Objects<ClientWorldWatcher>().Length);
+        Assert.Equal(server ? 0 : 1, Game.Objects<ImbuementIconFixer>().Length);
     }
 
     [Fact] // job 3: the only test in which a Server world becomes ready, as the patch handles one a process
@@ -179,8 +179,8 @@ public class JobTests
         Localization.Table[entry.LKey_Hours] = "{value} hours";
 
         Game.RunFrame(1800);
-        LocalizedText label = Objects<LocalizedText>().Single(text => text.gameObject.name == "PotionDuration_TimeLeft");
-        Image ring = Objects<Image>().Single(image => image.gameObject.name == "PotionDuration_Progress");
+        LocalizedText label = Game.Objects<LocalizedText>().Single(text => text.gameObject.name == "PotionDuration_TimeLeft");
+        Image ring = Game.Objects<Image>().Single(image => image.gameObject.name == "PotionDuration_Progress");
         Assert.Equal((true, "2 hours", 0.25f), (label.gameObject.activeSelf, label.Text, ring.fillAmount));
         Assert.Equal(entry.transform, ring.transform.parent);
 
@@ -191,7 +191,7 @@ public class JobTests
         Game.RunFrame(1);
         Game.CoatWeapon(world, new PrefabGUID(3001));
         Game.RunFrame(1);
-        Assert.True(Objects<LocalizedText>().Single(text => text.gameObject.name == "PotionDuration_TimeLeft").gameObject.activeSelf);
+        Assert.True(Game.Objects<LocalizedText>().Single(text => text.gameObject.name == "PotionDuration_TimeLeft").gameObject.activeSelf);
         Assert.DoesNotContain("Imbuement icon fix failed", run.Log);
     }
 

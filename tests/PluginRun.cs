@@ -1,5 +1,4 @@
 using BepInEx;
-using Il2CppInterop.Runtime;
 using ProjectM;
 using StandIn;
 using Stunlock.Core;
@@ -62,17 +61,11 @@ public sealed class PluginRun : IDisposable
         return string.Join(" ", Enumerable.Range(0, parameters.Length).Select(i => parameters[i].Value.ToString()));
     }
 
-    public static T[] Objects<T>() where T : UnityEngine.Object
-    {
-        var found = UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<T>());
-        return [.. Enumerable.Range(0, found.Length).Select(i => found[i].TryCast<T>())];
-    }
-
     public void Dispose()
     {
         Plugin.Unload();
         Console.SetOut(_console);
-        Array.ForEach(Objects<GameObject>(), UnityEngine.Object.Destroy);
+        Array.ForEach(Game.Objects<GameObject>(), UnityEngine.Object.Destroy);
         World.s_AllWorlds.ToList().ForEach(world => world.Dispose());
         Directory.Delete(_root, true);
     }

@@ -98,13 +98,4 @@ void ShowOverlay(string when)
         : $"overlay {when}: {(label.gameObject.activeSelf ? "shown" : "hidden")}, label \"{label.Text}\", ring {ring.fillAmount:0.00}");
 }
 
-static T Find<T>(string name) where T : Component
-{
-    var found = UnityEngine.Object.FindObjectsOfType(Il2CppType.Of<T>());
-    for (int i = 0; i < found.Length; i++)
-    {
-        if (found[i].TryCast<T>().gameObject.name == name)
-            return found[i].TryCast<T>();
-    }
-    return null;
-}
+static T Find<T>(string name) where T : Component => Game.Objects<T>().FirstOrDefault(found => found.gameObject.name == name);

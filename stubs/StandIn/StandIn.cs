@@ -78,6 +78,13 @@ public static class Game
         }
     }
 
+    /// <summary>Every live Unity object of type T, as FindObjectsOfType finds them.</summary>
+    public static T[] Objects<T>() where T : UnityEngine.Object
+    {
+        var found = UnityEngine.Object.FindObjectsOfType(Il2CppInterop.Runtime.Il2CppType.Of<T>());
+        return [.. Enumerable.Range(0, found.Length).Select(i => found[i].TryCast<T>())];
+    }
+
     /// <summary>Coats a new weapon with the coating for its expiry as it now stands in the world, and puts it on the buff bar.</summary>
     public static BuffBarEntry CoatWeapon(World world, PrefabGUID coating)
     {
